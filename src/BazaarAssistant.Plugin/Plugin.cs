@@ -111,11 +111,11 @@ internal sealed class PvpOpeningObserver(
         info($"已记录 PvP 开局：第 {record.Day?.ToString() ?? "?"} 天，RunId 来源 {runSource}，双方物品 {record.PlayerItems.Count}/{record.OpponentItems.Count}，技能 {record.PlayerSkills.Count}/{record.OpponentSkills.Count}，等待本方棋盘与结果。");
     }
 
-    private void CaptureRunProgress((int Wins, int Losses, int HealthMilli)? progress, bool settled, string? result = null)
+    private void CaptureRunProgress((int Wins, int Losses, int Day)? progress, bool settled, string? result = null)
     {
         if (_activeRunId is null || progress is not { } value) return;
         if (result == "win" && value.Wins < 10) return;
-        store.SetRunProgress(_activeRunId, value.Wins, value.Losses, value.HealthMilli, settled);
+        store.SetRunProgress(_activeRunId, value.Wins, value.Losses, value.Day, settled);
     }
 
     private void CompletePendingBattle(object combatMessage)
