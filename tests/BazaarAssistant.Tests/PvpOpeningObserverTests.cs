@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using BazaarAssistant.Plugin;
 using BazaarAssistant.Recorder;
-using Microsoft.Data.Sqlite;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -120,17 +119,7 @@ public sealed class PvpOpeningObserverTests
         _observer.Observe(message, [message, spectate]);
     }
 
-    private object?[] Row(string sql) => Assert.Single(Rows(sql));
+    private object?[] Row(string sql) => Sql.Row(_database, sql);
 
-    private List<object?[]> Rows(string sql)
-    {
-        using var connection = new SqliteConnection("Data Source=" + _database);
-        connection.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        using var reader = command.ExecuteReader();
-        var rows = new List<object?[]>();
-        while (reader.Read()) rows.Add(Enumerable.Range(0, reader.FieldCount).Select(column => reader.IsDBNull(column) ? null : reader.GetValue(column)).ToArray());
-        return rows;
-    }
+    private List<object?[]> Rows(string sql) => Sql.Rows(_database, sql);
 }

@@ -1,0 +1,55 @@
+using System;
+using System.IO;
+using System.Linq;
+using BazaarAssistant.Plugin;
+using BazaarAssistant.Recorder;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace BazaarAssistant.Tests;
+
+public sealed class PluginHostTests
+{
+    private const string Opening = """
+        SELECT run_id, game_mode, day, hour, player_hero, player_gold, opponent_hero, opponent_alias, capture_status, game_data_etag,
+            player_items, player_skills, opponent_items, opponent_skills, player_board, result, duration_ms FROM opening_battles
+        """;
+    private const string Metrics = "SELECT side, source_instance_id, source_kind, metric, value, unit, event_count, coverage FROM battle_metrics ORDER BY side, source_instance_id, metric";
+    private static readonly Lazy<string> Folder = new(() =>
+    {
+        var root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        PluginHost.Program.Run(root);
+        return Path.Combine(root, "BazaarAssistant");
+    });
+
+    [Fact]
+    public void StartedPluginRecordsTheRankedRunDispatchedThroughTheGame()
+    {
+        var database = Path.Combine(Folder.Value, "battles.db");
+        var alias = new OpponentAnonymizer(File.ReadAllBytes(Path.Combine(Folder.Value, "opponent-secret.bin"))).Alias("rival-account");
+        Assert.Equal(new object?[] { "Ranked", 10L, 1L, "win", 12L, "Gold", 1600L },
+            Sql.Row(database, "SELECT game_mode, wins, settled, result, prestige, season_rank ->> '$.Tier', season_rank ->> '$.BeforeRating' FROM runs WHERE run_id = 'run-1'"));
+        Assert.Equal(new object?[] { alias, 2L, 1L, 1L, 1L, "win", 50L, 8L },
+            Sql.Row(database, "SELECT opponent_alias, json_array_length(player_items), json_array_length(opponent_items), json_array_length(player_skills), json_array_length(opponent_skills), result, duration_ms, (SELECT count(*) FROM battle_metrics) FROM opening_battles"));
+        Assert.Equal(5, File.ReadLines(Directory.GetFiles(Path.Combine(Folder.Value, "gameplay-traces")).Single()).Count());
+    }
+
+    [Fact]
+    public void TraceReplaysThroughTheMapperToTheSameOpening()
+    {
+        var replay = Path.Combine(Folder.Value, "replay.db");
+        var store = new SqliteOpeningBattleStore(replay);
+        store.Initialize();
+        JToken? state = null;
+        var observer = new PvpOpeningObserver(_ => { }, message => Assert.Fail(message), new OpeningSnapshotMapper(() => state), store,
+            new OpponentAnonymizer(File.ReadAllBytes(Path.Combine(Folder.Value, "opponent-secret.bin"))), () => (string)state!["GameDataEtag"]!);
+        foreach (var line in File.ReadLines(Directory.GetFiles(Path.Combine(Folder.Value, "gameplay-traces")).Single()).Select(JObject.Parse))
+        {
+            state = line["State"];
+            observer.Observe(line["Message"], [line["Message"]]);
+        }
+        var database = Path.Combine(Folder.Value, "battles.db");
+        Assert.Equal(Sql.Row(database, Opening), Sql.Row(replay, Opening));
+        Assert.Equal(Sql.Rows(database, Metrics), Sql.Rows(replay, Metrics));
+    }
+}
