@@ -8,7 +8,7 @@ using BazaarGameClient.Domain.Models.Cards;
 namespace TheBazaar;
 
 public enum ECombatantId { Player, Opponent }
-public enum EInventorySection { Hand, Stash }
+public enum EInventorySection { Hand }
 
 public sealed class NetMessageProcessor
 {
