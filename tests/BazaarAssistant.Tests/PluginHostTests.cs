@@ -21,17 +21,18 @@ public sealed class PluginHostTests
         PluginHost.Program.Run(root);
         return Path.Combine(root, "BazaarAssistant");
     });
+    private static string Database => Path.Combine(Folder.Value, "battles.db");
+    private static OpponentAnonymizer Anonymizer => new(File.ReadAllBytes(Path.Combine(Folder.Value, "opponent-secret.bin")));
+    private static string[] TraceLines => File.ReadAllLines(Directory.GetFiles(Path.Combine(Folder.Value, "gameplay-traces")).Single());
 
     [Fact]
     public void StartedPluginRecordsTheRankedRunDispatchedThroughTheGame()
     {
-        var database = Path.Combine(Folder.Value, "battles.db");
-        var alias = new OpponentAnonymizer(File.ReadAllBytes(Path.Combine(Folder.Value, "opponent-secret.bin"))).Alias("rival-account");
         Assert.Equal(new object?[] { "Ranked", 10L, 1L, "win", 12L, "Gold", 1600L },
-            Sql.Row(database, "SELECT game_mode, wins, settled, result, prestige, season_rank ->> '$.Tier', season_rank ->> '$.BeforeRating' FROM runs WHERE run_id = 'run-1'"));
-        Assert.Equal(new object?[] { alias, 2L, 1L, 1L, 1L, "win", 50L, 8L },
-            Sql.Row(database, "SELECT opponent_alias, json_array_length(player_items), json_array_length(opponent_items), json_array_length(player_skills), json_array_length(opponent_skills), result, duration_ms, (SELECT count(*) FROM battle_metrics) FROM opening_battles"));
-        Assert.Equal(5, File.ReadLines(Directory.GetFiles(Path.Combine(Folder.Value, "gameplay-traces")).Single()).Count());
+            Sql.Row(Database, "SELECT game_mode, wins, settled, result, prestige, season_rank ->> '$.Tier', season_rank ->> '$.BeforeRating' FROM runs WHERE run_id = 'run-1'"));
+        Assert.Equal(new object?[] { Anonymizer.Alias("rival-account"), 2L, 1L, 1L, 1L, "win", 50L, 8L },
+            Sql.Row(Database, "SELECT opponent_alias, json_array_length(player_items), json_array_length(opponent_items), json_array_length(player_skills), json_array_length(opponent_skills), result, duration_ms, (SELECT count(*) FROM battle_metrics) FROM opening_battles"));
+        Assert.Equal(5, TraceLines.Length);
     }
 
     [Fact]
@@ -42,14 +43,13 @@ public sealed class PluginHostTests
         store.Initialize();
         JToken? state = null;
         var observer = new PvpOpeningObserver(_ => { }, message => Assert.Fail(message), new OpeningSnapshotMapper(() => state), store,
-            new OpponentAnonymizer(File.ReadAllBytes(Path.Combine(Folder.Value, "opponent-secret.bin"))), () => (string)state!["GameDataEtag"]!);
-        foreach (var line in File.ReadLines(Directory.GetFiles(Path.Combine(Folder.Value, "gameplay-traces")).Single()).Select(JObject.Parse))
+            Anonymizer, () => (string)state!["GameDataEtag"]!);
+        foreach (var line in TraceLines.Select(JObject.Parse))
         {
             state = line["State"];
             observer.Observe(line["Message"], [line["Message"]]);
         }
-        var database = Path.Combine(Folder.Value, "battles.db");
-        Assert.Equal(Sql.Row(database, Opening), Sql.Row(replay, Opening));
-        Assert.Equal(Sql.Rows(database, Metrics), Sql.Rows(replay, Metrics));
+        Assert.Equal(Sql.Row(Database, Opening), Sql.Row(replay, Opening));
+        Assert.Equal(Sql.Rows(Database, Metrics), Sql.Rows(replay, Metrics));
     }
 }
