@@ -57,7 +57,7 @@ public sealed class SqliteOpeningBattleStore(string path)
 
     private void SetRun(string runId, params (string Column, object? Value)[] columns) => Execute(
         $"INSERT INTO runs (run_id, {string.Join(", ", columns.Select(column => column.Column))}) VALUES ($run, {string.Join(", ", columns.Select(column => "$" + column.Column))}) " +
-        $"ON CONFLICT (run_id) DO UPDATE SET {string.Join(", ", columns.Select(column => $"{column.Column} = excluded.{column.Column}"))}",
+        $"ON CONFLICT (run_id) DO UPDATE SET {string.Join(", ", columns.Select(column => $"{column.Column} = coalesce(excluded.{column.Column}, {column.Column})"))}",
         [("$run", runId), .. columns.Select(column => ("$" + column.Column, column.Value))]);
 
     private void Execute(string sql, params (string Name, object? Value)[] parameters)

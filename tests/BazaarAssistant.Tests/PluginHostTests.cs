@@ -18,7 +18,12 @@ public sealed class PluginHostTests
     private static readonly Lazy<string> Folder = new(() =>
     {
         var root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        var cache = Directory.CreateDirectory(Path.Combine(root, "AppData", "LocalLow", "Tempo Storm", "The Bazaar", "prod", "cache")).FullName;
+        File.WriteAllText(Path.Combine(cache, "manifest.json"), """{"GameData": {"ETag": "\"00112233445566778899AABB\""}}""");
+        var home = Environment.GetEnvironmentVariable("HOME");
+        Environment.SetEnvironmentVariable("HOME", root);
         PluginHost.Program.Run(root);
+        Environment.SetEnvironmentVariable("HOME", home);
         return Path.Combine(root, "BazaarAssistant");
     });
     private static string Database => Path.Combine(Folder.Value, "battles.db");
@@ -30,8 +35,8 @@ public sealed class PluginHostTests
     {
         Assert.Equal(new object?[] { "Ranked", 10L, 1L, "win", 12L, "Gold", 1600L },
             Sql.Row(Database, "SELECT game_mode, wins, settled, result, prestige, season_rank ->> '$.Tier', season_rank ->> '$.BeforeRating' FROM runs WHERE run_id = 'run-1'"));
-        Assert.Equal(new object?[] { Anonymizer.Alias("rival-account"), 2L, 1L, 1L, 1L, "win", 50L, 8L },
-            Sql.Row(Database, "SELECT opponent_alias, json_array_length(player_items), json_array_length(opponent_items), json_array_length(player_skills), json_array_length(opponent_skills), result, duration_ms, (SELECT count(*) FROM battle_metrics) FROM opening_battles"));
+        Assert.Equal(new object?[] { Anonymizer.Alias("rival-account"), "00112233445566778899aabb", 2L, 1L, 1L, 1L, "win", 50L, 8L },
+            Sql.Row(Database, "SELECT opponent_alias, game_data_etag, json_array_length(player_items), json_array_length(opponent_items), json_array_length(player_skills), json_array_length(opponent_skills), result, duration_ms, (SELECT count(*) FROM battle_metrics) FROM opening_battles"));
         Assert.Equal(5, TraceLines.Length);
     }
 

@@ -86,6 +86,17 @@ public sealed class PvpOpeningObserverTests
     }
 
     [Fact]
+    public void RunEndAfterAResumeKeepsTheStoredPrestige()
+    {
+        StartRun();
+        GameSim("Shop", victories: 1);
+        StartRun();
+        ((JObject)_state["Run"]!["Player"]!).Remove("Attributes");
+        GameSim("EndRunDefeat", 2);
+        Assert.Equal(new object?[] { "loss", 15L }, Row("SELECT result, prestige FROM runs"));
+    }
+
+    [Fact]
     public void SpectatePlaybackIsSkipped()
     {
         StartRun(spectate: true);
