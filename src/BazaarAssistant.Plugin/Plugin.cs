@@ -92,10 +92,10 @@ internal sealed class PvpOpeningObserver(
         var hasActiveRun = mapper.HasActiveRun();
         var runEnded = _lastHasActiveRun == true && hasActiveRun == false;
         if (hasActiveRun.HasValue) _lastHasActiveRun = hasActiveRun;
-        var completed = terminal.Item1 || HasRunCompletedEvent(message);
+        var completed = terminal.Completed || HasRunCompletedEvent(message);
         var progress = mapper.ResolveRunProgress(message, completed);
         if (completed || runEnded)
-        { CaptureRunProgress(progress, completed, terminal.Item2); CompleteActiveRun(terminal.Item2, completed); return; }
+        { CaptureRunProgress(progress, completed, terminal.Result); CompleteActiveRun(terminal.Result, completed); return; }
         if (!string.Equals(stateName, "PVPCombat", StringComparison.Ordinal)) { CaptureRunProgress(progress, false, null); return; }
         if (ReferenceEquals(message, _lastOpeningMessage)) return;
         _lastOpeningMessage = message;
@@ -162,7 +162,7 @@ internal sealed class PvpOpeningObserver(
         catch { return null; }
     }
 
-    private static (bool, string?) TerminalRunResult(string? stateName)
+    private static (bool Completed, string? Result) TerminalRunResult(string? stateName)
     {
         if (string.IsNullOrWhiteSpace(stateName)) return (false, null);
         if (stateName!.IndexOf("EndRunVictory", StringComparison.OrdinalIgnoreCase) >= 0) return (true, "win");
