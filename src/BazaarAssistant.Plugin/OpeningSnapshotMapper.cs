@@ -19,8 +19,7 @@ internal sealed class OpeningSnapshotMapper
         var data = Value(message, "Data");
         var events = Values(Value(data, "Events")).ToList();
         var spawned = events.Where(item => Kind(item) == "GameSimEventCardSpawned").ToList();
-        string? playerItemFailure;
-        var playerItems = CapturePlayerItems(out playerItemFailure);
+        var playerItems = CapturePlayerItems(out _);
         if (playerItems.Count == 0)
             playerItems = ReadSpawnedCards(data, spawned, "Player");
         var opponentItems = ReadSpawnedCards(data, spawned, "Opponent");
@@ -204,7 +203,7 @@ internal sealed class OpeningSnapshotMapper
         var metrics = Values(entries).SelectMany(entry => Values(Value(entry, "Value")).Select(stat =>
                 new { Source = Text(Value(entry, "Key")), Type = Text(Value(stat, "Key")), Value = Integer(Value(stat, "Value")) }))
             .Where(x => x.Source is not null && x.Type is not null && x.Value is not null && names.ContainsKey(x.Type!))
-            .Select(x => SourceMetric(sources, x.Source!, names[x.Type!], x.Value!,
+            .Select(x => SourceMetric(sources, x.Source!, names[x.Type!], x.Value,
                 x.Type is "HastedCardsCount" or "SlowedCardsCount" or "FrozenCardsCount" or "UseCount" ? "applications" : "amount"));
         return AggregateMetrics(metrics
             .Concat(CaptureFrameMetrics(combatMessage, sources))

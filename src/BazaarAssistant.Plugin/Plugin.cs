@@ -153,7 +153,7 @@ internal sealed class PvpOpeningObserver(
         try
         {
             var profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-            var cache = System.Array.Find(new[] { Path.Combine(profile, "Library", "Application Support", "com.TempoStorm.TheBazaar", "prod", "cache"), Path.Combine(profile, "AppData", "LocalLow", "com.TempoStorm.TheBazaar", "prod", "cache"), Path.Combine(profile, "AppData", "LocalLow", "TempoStorm", "TheBazaar", "prod", "cache"), Path.Combine(profile, "AppData", "LocalLow", "Tempo Storm", "The Bazaar", "prod", "cache") }, cache => File.Exists(Path.Combine(cache, "manifest.json")));
+            var cache = Array.Find(new[] { Path.Combine(profile, "Library", "Application Support", "com.TempoStorm.TheBazaar", "prod", "cache"), Path.Combine(profile, "AppData", "LocalLow", "com.TempoStorm.TheBazaar", "prod", "cache"), Path.Combine(profile, "AppData", "LocalLow", "TempoStorm", "TheBazaar", "prod", "cache"), Path.Combine(profile, "AppData", "LocalLow", "Tempo Storm", "The Bazaar", "prod", "cache") }, cache => File.Exists(Path.Combine(cache, "manifest.json")));
             if (cache is null) return null;
             var manifest = File.ReadAllText(Path.Combine(cache, "manifest.json"));
             var match = System.Text.RegularExpressions.Regex.Match(manifest, "\"GameData\"\\s*:\\s*\\{[^{}]*?\"ETag\"\\s*:\\s*\"(?:\\\\\")?(?<etag>[0-9a-fA-F]{16,128})");
