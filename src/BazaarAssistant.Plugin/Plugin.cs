@@ -52,9 +52,9 @@ internal sealed class PvpOpeningObserver(
     OpeningSnapshotMapper mapper,
     SqliteOpeningBattleStore store,
     OpponentAnonymizer anonymizer,
-    Func<string>? readEtag = null)
+    Func<string?>? readEtag = null)
 {
-    private readonly Func<string> _readEtag = readEtag ?? CurrentGameDataEtag;
+    private readonly Func<string?> _readEtag = readEtag ?? CurrentGameDataEtag;
     private object? _lastOpeningMessage;
     private OpeningBattleRecord? _pendingOpening;
     private string? _serverRunId, _activeRunId, _gameMode;
