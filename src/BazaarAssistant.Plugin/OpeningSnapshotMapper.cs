@@ -26,7 +26,7 @@ internal sealed class OpeningSnapshotMapper
         var playerSkills = ReadLivePlayerSkills();
         var opponentSkills = ReadOpponentSkills(data, events);
         var opponent = Value(Value(data, "CurrentState"), "PvpOpponent") ?? Value(State(), "SimPvpOpponent") ?? Value(Value(State(), "Run"), "Opponent");
-        var loadout = Text(Value(Value(opponent, "PlayerLoadout"), "accountId")) ?? Text(Value(opponent, "Name")) ?? "unknown";
+        var opponentId = Text(Value(Value(opponent, "PlayerLoadout"), "accountId")) ?? Text(Value(opponent, "Name")) ?? "unknown";
         bool captureComplete = playerItems.Count > 0 && opponentItems.Count > 0;
         return new() {
             BattleId = System.Guid.NewGuid().ToString("N"), RecordedAtUtc = System.DateTimeOffset.UtcNow,
@@ -35,7 +35,7 @@ internal sealed class OpeningSnapshotMapper
             Day = Integer(Value(Value(State(), "Run"), "Day")), Hour = Integer(Value(Value(State(), "Run"), "Hour")),
             PlayerHero = Text(Value(Value(Value(State(), "Run"), "Player"), "Hero")),
             PlayerGold = ReadGold(Value(data, "Player")) ?? ReadGold(Value(Value(State(), "Run"), "Player")),
-            OpponentHero = Text(Value(opponent, "Hero")), OpponentAlias = anonymizer.Alias(loadout),
+            OpponentHero = Text(Value(opponent, "Hero")), OpponentAlias = anonymizer.Alias(opponentId),
             CaptureStatus = captureComplete ? Recorder.CaptureStatus.Exact : Recorder.CaptureStatus.Mixed,
             PlayerItems = playerItems, PlayerSkills = playerSkills, OpponentItems = opponentItems, OpponentSkills = opponentSkills
         };
@@ -108,8 +108,8 @@ internal sealed class OpeningSnapshotMapper
                 var attribute = Integer(Value(entry, "Value"));
                 return attribute is >= 0 and <= 20 ? attribute : null;
             }
-            var previous = Integer(Value(player, "Prestige") ?? Value(run, "Prestige"));
-            return previous is >= 0 and <= 20 ? previous : null;
+            var prestige = Integer(Value(player, "Prestige") ?? Value(run, "Prestige"));
+            return prestige is >= 0 and <= 20 ? prestige : null;
         }
         catch
         {
